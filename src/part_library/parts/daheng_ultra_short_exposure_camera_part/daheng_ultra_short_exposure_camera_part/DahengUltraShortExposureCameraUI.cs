@@ -1,0 +1,3 @@
+namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
+{
+}
