@@ -7,12 +7,10 @@ using VALNOTRA.Core.Logger;
 
 using GxIAPINET;
 using VALNOTRA.Core;
-using VALNOTRA.Core.Setting.JsonHelper;
 using VALNOTRA.Core.Attributes;
 using VALNOTRA.Core.Utilities;
 using VALNOTRA.Parts.Cameras;
 using VALNOTRA.Core.Parts;
-using VALNOTRA.Core.Tasks;
 
 using VALNOTRA.Localization;
 
