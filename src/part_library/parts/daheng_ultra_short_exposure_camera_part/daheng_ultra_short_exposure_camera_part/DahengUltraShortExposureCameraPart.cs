@@ -325,6 +325,7 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
 
         public override void SingleSnap()
         {
+            m_objIGXFeatureControl.GetCommandFeature("TriggerSoftware").Execute();
         }
 
         private void __CloseAll()
