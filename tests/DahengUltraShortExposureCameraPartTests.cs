@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -27,7 +28,7 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart.Tests
 
         static DahengUltraShortExposureCameraPartTests()
         {
-            Environment.SetEnvironmentVariable("GXSTUB_CAMERAS", "OPEN01,FRAME01,EXPO01,EXPO02,GAIN01,TRIG01,PRESET01,SNAP01,STOP01,READ01,REL01,BUSY01,JSON01");
+            Environment.SetEnvironmentVariable("GXSTUB_CAMERAS", "OPEN01,FRAME01,EXPO01,EXPO02,GAIN01,TRIG01,PRESET01,SNAP01,STOP01,READ01,REL01,GC01,GC02,BUSY01,JSON01");
         }
 
         public void Dispose()
@@ -269,6 +270,24 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart.Tests
             s.ExposureTimeCurrent = 5;
 
             Assert.Equal(1, other.GetExposureTime());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void StartReleaseAndDrop(string sn)
+        {
+            var part = new DahengUltraShortExposureCameraPart { Settings = new DahengUltraShortExposureCameraSettings { SerialNumber = sn } };
+            Assert.True(part.Initialize());
+            Assert.True(part.Release());
+        }
+
+        [Fact]
+        public void CollectedPart_LeavesTheFactoryToLaterParts()
+        {
+            StartReleaseAndDrop("GC01");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            StartReleaseAndDrop("GC02");
         }
 
         [Fact]

@@ -51,17 +51,22 @@ namespace GxIAPINET
             return s_instance;
         }
 
-        //模拟相机无需初始化或释放资源，工厂对所有部件一直可用
+        private bool m_bIsInit;
+
+        //工厂在 Init 之后、Uninit 之前可用
         public void Init()
         {
+            m_bIsInit = true;
         }
 
         public void Uninit()
         {
+            m_bIsInit = false;
         }
 
         public void UpdateDeviceList(uint nTimeout, List<IGXDeviceInfo> objDeviceInfoList)
         {
+            if (!m_bIsInit) throw new InvalidOperationException("GxIAPINET is not initialized");
             objDeviceInfoList.Clear();
             lock (s_cameras)
             {

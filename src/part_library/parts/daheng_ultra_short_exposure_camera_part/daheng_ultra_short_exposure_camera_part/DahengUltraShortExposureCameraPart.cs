@@ -48,6 +48,8 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
 
         private bool m_bIsOpen, m_bIsSnap, m_bIsOffLine, m_bIsFrameReceiveRigisterred, m_bIsOffLineRigisterred;
         private static IGXFactory m_objIGXFactory;
+        private static readonly object m_objFactoryLock = new object();
+        private static int m_nPartCount;
         private IGXDevice m_objIGXDevice;
         private IGXStream m_objIGXStream;
         private IGXFeatureControl m_objIGXFeatureControl, m_objIGXStreamFeatureControl;
@@ -134,10 +136,25 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
             return true;
         }
 
+        public DahengUltraShortExposureCameraPart()
+        {
+            lock (m_objFactoryLock)
+            {
+                m_nPartCount++;
+            }
+        }
+
         ~DahengUltraShortExposureCameraPart()
         {
-            if(m_objIGXFactory!=null)
-                m_objIGXFactory.Uninit();
+            //最后一个部件回收时才释放共享的工厂，并清空以便之后的部件重新初始化
+            lock (m_objFactoryLock)
+            {
+                if(--m_nPartCount == 0 && m_objIGXFactory!=null)
+                {
+                    m_objIGXFactory.Uninit();
+                    m_objIGXFactory = null;
+                }
+            }
         }
 
         protected override bool DoRelease()
