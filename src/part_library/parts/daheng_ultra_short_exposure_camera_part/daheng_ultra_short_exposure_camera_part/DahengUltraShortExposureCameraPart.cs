@@ -46,7 +46,7 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
         private int cnt;
         private FrameCounter fpsCounter;
 
-        private bool m_bIsOpen, m_bIsSnap, m_bIsOffLine, m_bIsFrameReceiveRigisterred, m_bIsOffLineRigisterred;
+        private bool m_bIsOpen, m_bIsSnap, m_bIsOffLine, m_bIsFrameReceiveRegistered, m_bIsOffLineRegistered;
         private static IGXFactory m_objIGXFactory;
         private static readonly object m_objFactoryLock = new object();
         private static int m_nPartCount;
@@ -125,10 +125,10 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
             UpdateSettings();
 
             m_hCB = m_objIGXDevice.RegisterDeviceOfflineCallback(null, OnDeviceOfflineEvent);
-            m_bIsOffLineRigisterred = true;
+            m_bIsOffLineRegistered = true;
 
             m_objIGXStream.RegisterCaptureCallback(null, __OnFrameCallbackFun);
-            m_bIsFrameReceiveRigisterred = true;
+            m_bIsFrameReceiveRegistered = true;
             m_objIGXStream.StartGrab();
 
             StartSnap();
@@ -365,10 +365,10 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
             if (m_objIGXStream != null)
             {
                 m_objIGXStream.StopGrab();
-                if (m_bIsFrameReceiveRigisterred)
+                if (m_bIsFrameReceiveRegistered)
                 {
                     m_objIGXStream.UnregisterCaptureCallback();
-                    m_bIsFrameReceiveRigisterred = false;
+                    m_bIsFrameReceiveRegistered = false;
                 }
                 m_objIGXStream.Close();
                 m_objIGXStream = null;
@@ -383,10 +383,10 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
         {
             if (m_objIGXDevice != null)
             {
-                if (m_bIsOffLineRigisterred)
+                if (m_bIsOffLineRegistered)
                 {
                     m_objIGXDevice.UnregisterDeviceOfflineCallback(m_hCB);
-                    m_bIsOffLineRigisterred = false;
+                    m_bIsOffLineRegistered = false;
                 }
                 m_objIGXDevice.Close();
                 m_objIGXDevice = null;
