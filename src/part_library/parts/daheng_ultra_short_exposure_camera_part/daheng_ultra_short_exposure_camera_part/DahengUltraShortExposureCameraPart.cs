@@ -244,7 +244,7 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
             _cameraSettings.actSetTriggerFilter += SetTriggerFilter;
         }
 
-        public override VALNOTRA.Core.Utilities.NativeImage GetCurrentImage()
+        public override NativeImage GetCurrentImage()
         {
             lock (syncObject)
             {
@@ -524,8 +524,6 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
             {
                 throw exp;
             }
-            finally
-            { }
         }
 
         private void __OnFrameCallbackFun(object objUserParam, IFrameData objIFrameData)
@@ -564,8 +562,6 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
                 __CloseAll();
                 throw ex;
             }
-            finally
-            { }
         }
 
         public void OnDeviceOfflineEvent(object obj)
@@ -577,7 +573,7 @@ namespace VALNOTRA.Parts.DahengUltraShortExposureCameraPart
 
         private NativeImage Convert2Image(IBaseData imageData)
         {
-            int imageWidth = (int)imageData.GetWidth(); ;
+            int imageWidth = (int)imageData.GetWidth();
             int imageHeight = (int)imageData.GetHeight();
             int stride = (imageWidth + 3) / 4 * 4;
             int dataSize = stride * imageHeight;
